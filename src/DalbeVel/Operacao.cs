@@ -98,7 +98,7 @@ namespace DalbeVel
                 "SELECT Empresa_Contribuinte, " +
                 "       CASE WHEN Cabecalhos.inEntidade = Cabecalhos.inCliente " +
                 "            THEN CASE WHEN UPPER(Cabecalhos.teContribuinte) = UPPER('C. Final') THEN '999999990' ELSE Cabecalhos.teContribuinte END " +
-                "            ELSE CASE WHEN UPPER(Cliente.Cliente_Contribuinte) = UPPER('C. Final') THEN '999999990' ELSE Cliente.Cliente_Contribuinte END " +
+                "            ELSE CASE WHEN UPPER(Cliente.Cliente_Contribuinte) = UPPER('CFinal') THEN '999999990' ELSE Cliente.Cliente_Contribuinte END " +
                 "       END Cliente_Contribuinte, " +
                 "       CASE WHEN  Cabecalhos.teDocumento_Tipo = 'MA' THEN 'PT' ELSE ISNULL(Cliente_Pais, 'PT') END AS Cliente_Pais,  " +
                 "       Documento_Fiscal,  " +
