@@ -5,7 +5,7 @@
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 export SQLSERVER_PORT=${SQLSERVER_PORT:-1433}
-if ! command -v pg_ctlcluster >/dev/null; then
+if ! compgen -G "/usr/lib/postgresql/*/bin/postgres" >/dev/null; then
     apt-get update -q && DEBIAN_FRONTEND=noninteractive apt-get install -yq postgresql
 fi
 service postgresql start
