@@ -174,8 +174,8 @@ namespace DalbeVel
                 Database query = new Database(coneccao);
                 string strsql2 = "";
                 string strString = "";
-                string coArray = "";
-                string coCursor = "";
+                string teCampo2 = "";
+                string teCampo1 = "";
                 string tePaisL = "";
                 string tePaisAC = "";
                 string tePaisMA = "";
@@ -189,18 +189,18 @@ namespace DalbeVel
                 {
                     case 0:
                         tabela = "tbVendas_Linhas";
-                        coCursor = "teDocumento_Tipo";
-                        coArray = "inDocumento_Numero";
+                        teCampo1 = "teDocumento_Tipo";
+                        teCampo2 = "inDocumento_Numero";
                         break;
                     case 1:
                         tabela = "tbVendas_Guias_Linhas";
-                        coCursor = "teGuia_Tipo";
-                        coArray = "inGuia_Numero";
+                        teCampo1 = "teGuia_Tipo";
+                        teCampo2 = "inGuia_Numero";
                         break;
                     case 2:
                         tabela = "tbVendas_Encomendas_Linhas";
-                        coCursor = "teEncomenda_Tipo";
-                        coArray = "inEncomenda_Numero";
+                        teCampo1 = "teEncomenda_Tipo";
+                        teCampo2 = "inEncomenda_Numero";
                         break;
                 }
 
@@ -217,8 +217,8 @@ namespace DalbeVel
                 "                  From tbMotivos_Isencao_IVA with (nolock) " +
                 "                  ) Motivos_Isencao_Iva  " +
                 "       ON " + tabela + ".inMotivo_Isencao   = Motivos_Isencao_Iva.Codigo " +
-                "       WHERE " + coCursor + " = @teDocumento_Tipo " +
-                "       AND " + coArray + " = " + inDocumento_NumeroP + " " +
+                "       WHERE " + teCampo1 + " = @teDocumento_Tipo " +
+                "       AND " + teCampo2 + " = " + inDocumento_NumeroP + " " +
                 "       AND nuDesconto_Linha_Primeiro_Percentagem <> 0.01 " +
 
                 //----As isenções que estão na tabela (tbMotivos_Isencao_IVA) entram no campo L e não neste subgrupo
