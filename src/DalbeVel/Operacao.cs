@@ -226,25 +226,22 @@ namespace DalbeVel
                 "  ) AS DADOS ORDER BY tePais ";
 
 
-                foreach (DataRow item3 in query.GetRegistos(strsql2, new SqlParameter("@teDocumento_Tipo", teDocumento_TipoP ?? "")).Tables[0].Rows)
+                foreach (DataRow linha in query.GetRegistos(strsql2, new SqlParameter("@teDocumento_Tipo", teDocumento_TipoP ?? "")).Tables[0].Rows)
                 {
-                    string str = item3.ItemArray[0].ToString().ToUpper();
-                    if (str != null)
+                    string tePaisLinha = linha.ItemArray[0].ToString().ToUpper();
+                    switch (tePaisLinha)
                     {
-                        switch (str)
-                        {
-                            case "PT":
-                                tePais = "PT";
-                                continue;
-                            case "PT-AC":
-                                tePaisAC = "PT-AC";
-                                continue;
-                            case "PT-MA":
-                                tePaisMA = "PT-MA";
-                                continue;
-                        }
+                        case "PT":
+                            tePais = "PT";
+                            continue;
+                        case "PT-AC":
+                            tePaisAC = "PT-AC";
+                            continue;
+                        case "PT-MA":
+                            tePaisMA = "PT-MA";
+                            continue;
                     }
-                    tePaisL = item3.ItemArray[0].ToString().ToUpper();
+                    tePaisL = tePaisLinha;
                 }
                 
                 //--Admite Paises PT, PT-AC, PT-MA
