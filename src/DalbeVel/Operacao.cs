@@ -342,7 +342,7 @@ namespace DalbeVel
                 }
                 else
                 {
-                    string strsql = "SELECT byTipo FROM tbCCClidocumentos WHERE teCodigo = @teDocumento_Tipo "; ;
+                    string strsql = "SELECT byTipo FROM tbCCClidocumentos WHERE teCodigo = @teDocumento_Tipo ";
                     int tipo = int.Parse(query.GetRegistos(strsql, new SqlParameter("@teDocumento_Tipo", teDocumento_TipoP ?? "")).Tables[0].Rows[0].ItemArray[0].ToString());
 
 
@@ -391,35 +391,35 @@ namespace DalbeVel
                     "      ) AS DADOS ORDER BY nuIva_Taxa";
                     DataRowCollection rows = query.GetRegistos(strsql3, new SqlParameter("@teDocumento_Tipo", teDocumento_TipoP ?? ""), new SqlParameter("@tePais", tePaisP ?? "")).Tables[0].Rows;
                     strString = "*" + teLetraP + "1:" + tePaisP;
-                    foreach (DataRow item3 in rows)
+                    foreach (DataRow linha in rows)
                     {
-                        double nuIva_Taxa = double.Parse(item3.ItemArray[0].ToString());
+                        double nuIva_Taxa = double.Parse(linha.ItemArray[0].ToString());
                         if (nuIva_Taxa != 0.0)
                         {
                             if (nuIva_Taxa == 4.0 || nuIva_Taxa == 5.0 || nuIva_Taxa == 6.0)
                             {
-                                strString = strString + "*" + teLetraP + "3:" + item3.ItemArray[1].ToString().Replace(",", ".");
-                                strString = strString + "*" + teLetraP + "4:" + item3.ItemArray[2].ToString().Replace(",", ".");
+                                strString = strString + "*" + teLetraP + "3:" + linha.ItemArray[1].ToString().Replace(",", ".");
+                                strString = strString + "*" + teLetraP + "4:" + linha.ItemArray[2].ToString().Replace(",", ".");
                             }
                             else if (nuIva_Taxa == 9.0 || nuIva_Taxa == 12.0 || nuIva_Taxa == 13.0)
                             {
-                                strString = strString + "*" + teLetraP + "5:" + item3.ItemArray[1].ToString().Replace(",", ".");
-                                strString = strString + "*" + teLetraP + "6:" + item3.ItemArray[2].ToString().Replace(",", ".");
+                                strString = strString + "*" + teLetraP + "5:" + linha.ItemArray[1].ToString().Replace(",", ".");
+                                strString = strString + "*" + teLetraP + "6:" + linha.ItemArray[2].ToString().Replace(",", ".");
                             }
                             else if (nuIva_Taxa == 18.0 || nuIva_Taxa == 22.0 || nuIva_Taxa == 23.0)
                             {
-                                strString = strString + "*" + teLetraP + "7:" + item3.ItemArray[1].ToString().Replace(",", ".");
-                                strString = strString + "*" + teLetraP + "8:" + item3.ItemArray[2].ToString().Replace(",", ".");
+                                strString = strString + "*" + teLetraP + "7:" + linha.ItemArray[1].ToString().Replace(",", ".");
+                                strString = strString + "*" + teLetraP + "8:" + linha.ItemArray[2].ToString().Replace(",", ".");
                             }
                             else
                             {
-                                strString = strString + "*" + teLetraP + "7:" + item3.ItemArray[1].ToString().Replace(",", ".");
-                                strString = strString + "*" + teLetraP + "8:" + item3.ItemArray[2].ToString().Replace(",", ".");
+                                strString = strString + "*" + teLetraP + "7:" + linha.ItemArray[1].ToString().Replace(",", ".");
+                                strString = strString + "*" + teLetraP + "8:" + linha.ItemArray[2].ToString().Replace(",", ".");
                             }
                         }
                         else
                         {
-                            strString = strString + "*" + teLetraP + "2:" + item3.ItemArray[1].ToString().Replace(",", ".");
+                            strString = strString + "*" + teLetraP + "2:" + linha.ItemArray[1].ToString().Replace(",", ".");
                         }
                     }
                 }
@@ -442,8 +442,8 @@ namespace DalbeVel
                 string teCampo2 = "";
                 string strString = "";
 
-                DataSet registos2 = query.GetRegistos("SELECT byTipo FROM tbCCClidocumentos WHERE teCodigo = @teDocumento_Tipo ", new SqlParameter("@teDocumento_Tipo", teDocumento_TipoP ?? ""));
-                int tipo = int.Parse(registos2.Tables[0].Rows[0].ItemArray[0].ToString());
+                DataSet registos = query.GetRegistos("SELECT byTipo FROM tbCCClidocumentos WHERE teCodigo = @teDocumento_Tipo ", new SqlParameter("@teDocumento_Tipo", teDocumento_TipoP ?? ""));
+                int tipo = int.Parse(registos.Tables[0].Rows[0].ItemArray[0].ToString());
 
                 
                 switch (tipo)
@@ -483,10 +483,10 @@ namespace DalbeVel
                 DataSet dataSet = query.GetRegistos(strsql3, new SqlParameter("@teDocumento_Tipo", teDocumento_TipoP ?? ""));
                 if (dataSet.Tables[0].Rows.Count > 0)
                 {
-                    string str2 = dataSet.Tables[0].Rows[0].ItemArray[0].ToString();
-                    if (str2 != "0")
+                    string teValor = dataSet.Tables[0].Rows[0].ItemArray[0].ToString();
+                    if (teValor != "0")
                     {
-                        strString = "*L:" + str2.Replace(",", ".");
+                        strString = "*L:" + teValor.Replace(",", ".");
                     }
                 }
                 return strString;
